@@ -1,0 +1,14 @@
+namespace MelsaVex.Provider.DataType
+{
+    public class ConfigureContext
+    {
+    }
+
+    public enum ProviderStatus
+    {
+        SUCCESS,
+        ERROR,
+        MONITOR_STARTED,
+        ALREADY_MONITORING,
+    }
+}
