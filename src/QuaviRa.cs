@@ -118,8 +118,9 @@ namespace MelsaVex.Provider.ConfigProvider
                     compliance.warningMessageList = EventObj.InnerXml;
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Log(ISBNHULogLevel.Error, "GetComplianceInfo : {0}", ex.Message);
             }
             return compliance;
         }

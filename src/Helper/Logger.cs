@@ -5,6 +5,7 @@ namespace MelsaVex.Helper.Logger
     public enum ISBNHULogLevel
     {
         Info,
+        Error,
     }
 
     public class ISBNHULogger
