@@ -70,13 +70,13 @@ namespace MelsaVex.Provider.ConfigProvider
             {
                 ISBNHULogger.GetLogger().Log(ISBNHULogLevel.Info, "QuaviRa", "GetComplianceInfo start = {0}  end = {1}", start, end);
 
-                // The configured flag is bit 16 of the monitoring state returned by the USB
+                // The configured flag is the 0x10 bit of the monitoring state returned by the USB
                 // interface.
-                compliance.bConfigured = (g_USBInterface.IsMonitoringEnabled() & 16u) == 16u;
+                compliance.bConfigured = (g_USBInterface.IsMonitoringEnabled() & 0x10u) == 0x10u;
                 compliance.nBlockingType = GetBlockPolicy();
                 // When the high bit, 0x80000000, of the block policy is set, blocking counts as
                 // not enabled. IsUSBDriveBlocked reads the same bit.
-                compliance.bEnabled = (compliance.nBlockingType & 2147483648u) != 2147483648u;
+                compliance.bEnabled = (compliance.nBlockingType & 0x80000000u) != 0x80000000u;
                 compliance.warningMessageList = null;
 
                 XmlNodeList alerts = EventObj.DocumentElement.GetElementsByTagName("Alert");
@@ -265,9 +265,9 @@ namespace MelsaVex.Provider.ConfigProvider
         public bool IsUSBDriveBlocked()
         {
             uint policy = GetBlockPolicy();
-            // A drive counts as blocked only when bit 32 is set and the high bit 0x80000000 is
-            // clear. For example, 0x20 gives true and 0x80000020 gives false.
-            return (policy & 32u) != 0u && (policy & 2147483648u) == 0u;
+            // A drive counts as blocked only when the 0x20 bit is set and the high bit 0x80000000
+            // is clear. For example, 0x20 gives true and 0x80000020 gives false.
+            return (policy & 0x20u) != 0u && (policy & 0x80000000u) == 0u;
         }
 
         public ProviderStatus ProvisionUSB(uint uState)
