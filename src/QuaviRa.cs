@@ -53,14 +53,12 @@ namespace MelsaVex.Provider.ConfigProvider
 
         public override BaseDataObject GetConfiguration(ConfigureContext context)
         {
-            IntelUSBConfigDataObject configuration = null;
-            return configuration;
+            return null;
         }
 
         public override int SetConfiguration(ConfigureContext context, BaseDataObject dataobj)
         {
-            int result = -1;
-            return result;
+            return -1;
         }
 
         public override ComplianceBaseObject GetComplianceInfo(InventoryQueryContext context, DateTime start, DateTime end)
@@ -204,7 +202,7 @@ namespace MelsaVex.Provider.ConfigProvider
         {
             try
             {
-                eMgr.FireEvent += new USBEvent.USBEventNotification(OnUSBEvent);
+                eMgr.FireEvent += OnUSBEvent;
             }
             catch (Exception)
             {

@@ -15,8 +15,4 @@ namespace MelsaVex.Helper.DataObject
         public bool bEnabled;
         public string warningMessageList;
     }
-
-    public class IntelUSBConfigDataObject : BaseDataObject
-    {
-    }
 }
